@@ -1,0 +1,82 @@
+using RalvaRa.Models;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Web.Http;
+
+namespace RalvaRa.Controllers
+{
+    [RoutePrefix("api/ProductUnits")]
+    public class ProductUnitController : ApiController
+    {
+        [CompressFilter]
+        [Route("GetAll")]
+        public IHttpActionResult All(Configuration configuracoes)
+        {
+            if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
+
+            TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            List<ProductUnit> productUnits = new List<ProductUnit>();
+
+            // Every unit-of-measure row, for a first full sync.
+            List<Models.produtoUnidade> productsDB = context.produtoUnidade.ToList();
+
+            foreach (var productDB in productsDB)
+            {
+                ProductUnit product = new ProductUnit();
+                product.id = productDB.id;
+                product.idProduto = productDB.idProduto;
+                
+                product.unidadeMedida = productDB.unidademedida;
+                // fatorConversao is passed through unchanged as a decimal, so clients get the
+                // factor at full precision.
+                product.fatorConversao = productDB.fatorConversao;
+
+
+                productUnits.Add(product);
+            }
+
+            return Ok(productUnits);
+        }
+
+        [CompressFilter]
+        [Route("GetModify")]
+        public IHttpActionResult Modify(Configuration configuracoes)
+        {
+            if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
+            
+            TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            List<ProductUnit> productUnits = new List<ProductUnit>();
+            
+            // Changed units only; deletions are not reported here and come from the
+            // removed-records endpoint.
+            List<Models.produtoUnidade> productsDB = context.produtoUnidade.Where(ser => ser.dataUltimaAlteracao > configuracoes.dataUltimaSincronizacao).ToList();
+
+            foreach (var productDB in productsDB)
+            {
+                ProductUnit product = new ProductUnit();
+                product.id = productDB.id;
+                product.idProduto = productDB.idProduto;
+
+                product.unidadeMedida = productDB.unidademedida;
+                product.fatorConversao = productDB.fatorConversao;
+
+
+                productUnits.Add(product);
+            }
+
+            return Ok(productUnits);
+        }
+    }
+
+    /// <summary>
+    /// Alternate unit for a product; fatorConversao relates it to the product's unit.
+    /// </summary>
+    public class ProductUnit
+    {
+        public int id { get; set; }
+        public int idProduto { get; set; }
+        public string unidadeMedida {get; set;}
+        public decimal fatorConversao { get; set; }
+    }
+}
