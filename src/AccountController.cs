@@ -1,8 +1,6 @@
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
 using RalvaRa.Models;
-using Microsoft.Owin.Security;
-using Microsoft.Owin.Security.OAuth;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,7 +65,7 @@ namespace RalvaRa.Controllers
             string retorno = "";
             int IdUser = 0;
             Int32.TryParse(userModel.UserName, out IdUser);
-            using (LanriLinEntities db = new LanriLinEntities())
+            using (TryNFeOnlineEntities db = new TryNFeOnlineEntities())
             {
                 parceiro parceiro1 = db.parceiro.Where(pa => pa.id == IdUser && pa.idnVendedor == true && (pa.idnBaixado == false
                     || pa.idnBaixado == null)).FirstOrDefault();

@@ -18,7 +18,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password))
                 return NotFound();
 
-            LanriLinEntities lanriLinEntities = new LanriLinEntities();
+            TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
 
             List<cidade> listaCidade = lanriLinEntities.cidade.ToList();
             List<Cities> lc = new List<Cities>();

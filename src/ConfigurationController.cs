@@ -15,7 +15,7 @@ namespace RalvaRa.Controllers
         public IHttpActionResult GetComanda()
         {
 
-            LanriLinEntities lanriLinEntities = new LanriLinEntities();
+            TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
 
             configuracoes configuracao = lanriLinEntities.configuracoes.FirstOrDefault();
 
@@ -46,7 +46,7 @@ namespace RalvaRa.Controllers
         public IHttpActionResult GetPedido()
         {
 
-            LanriLinEntities lanriLinEntities = new LanriLinEntities();
+            TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
 
             configuracoes configuracao = lanriLinEntities.configuracoes.FirstOrDefault();
 
@@ -70,7 +70,7 @@ namespace RalvaRa.Controllers
         public IHttpActionResult GetOS()
         {
 
-            LanriLinEntities lanriLinEntities = new LanriLinEntities();
+            TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
 
             configuracoes configuracao = lanriLinEntities.configuracoes.FirstOrDefault();
 

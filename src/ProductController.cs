@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Data;
 using RalvaRa.Models;
-using RalvaRa.Funcoes;
 using System.Web;
 using System.Drawing.Imaging;
 
@@ -23,7 +22,7 @@ namespace RalvaRa.Controllers
         public IHttpActionResult All(Configuration configuracoes)
         {
             IHttpActionResult rOper;
-            if (!Funcoes.Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password))
+            if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password))
             {
                 // A failed login gets a 404 rather than a 401, so the response does not show
                 // whether the endpoint exists.
@@ -65,7 +64,7 @@ namespace RalvaRa.Controllers
                             product.ucom = prod.ucom;
                         if (!string.IsNullOrWhiteSpace(prod.ncm))
                             product.ncm = prod.ncm;
-                        product.precoVenda = Funcoes.Funcoes.obterPrecoVenda(idfilial, prod.id, 0);
+                        product.precoVenda = Funcoes.obterPrecoVenda(idfilial, prod.id, 0);
                         product.idMarca = prod.idMarca;
                         product.idGrupo = prod.idGrupo;
                         if (!string.IsNullOrWhiteSpace(prod.refFabrica))
@@ -93,7 +92,7 @@ namespace RalvaRa.Controllers
                         // Images are resized and sent only when the image sync setting is on.
                         // Otherwise the image field stays at its default.
                         if (confs.idnAppSincronizarImagemProdutos.GetValueOrDefault(false))
-                            product.imagem = Funcoes.Funcoes.redimensionarImagemProduto(prod.imagem);
+                            product.imagem = Funcoes.redimensionarImagemProduto(prod.imagem);
                         retorno.products.Add(product);
                         // Every product sent is flagged as synced to the app. The flags are saved
                         // only by the single SaveChanges after both loops, so a failure before
@@ -126,7 +125,7 @@ namespace RalvaRa.Controllers
                         classification.idProduto = clas.idProduto;
                         classification.sequencia = clas.sequencia;
                         classification.descricao = clas.descricao;
-                        classification.precoVenda = Funcoes.Funcoes.obterPrecoVenda(idfilial, clas.idProduto, clas.id);
+                        classification.precoVenda = Funcoes.obterPrecoVenda(idfilial, clas.idProduto, clas.id);
                         if (!string.IsNullOrWhiteSpace(clas.refFabrica))
                             classification.refFabrica = clas.refFabrica;
                         if (!string.IsNullOrWhiteSpace(clas.infComplementar))
@@ -146,7 +145,7 @@ namespace RalvaRa.Controllers
                             classification.qtdEstoque = estq.qtd.GetValueOrDefault(0);
 
                         if (confs.idnAppSincronizarImagemProdutos.GetValueOrDefault(false))
-                            classification.imagem = Funcoes.Funcoes.redimensionarImagemProduto(clas.imagem);
+                            classification.imagem = Funcoes.redimensionarImagemProduto(clas.imagem);
 
                         retorno.classifications.Add(classification);
                         clas.idnSincronizadoApp = true;
@@ -165,7 +164,7 @@ namespace RalvaRa.Controllers
         public IHttpActionResult Modify(Configuration configuracoes)
         {
             IHttpActionResult rOper;
-            if (!Funcoes.Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password))
+            if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password))
             {
                 rOper = NotFound();
             }
@@ -216,7 +215,7 @@ namespace RalvaRa.Controllers
                                     product.ucom = produt.ucom;
                                 if (!string.IsNullOrWhiteSpace(produt.ncm))
                                     product.ncm = produt.ncm;
-                                product.precoVenda = Funcoes.Funcoes.obterPrecoVenda(idfilial, produt.id, 0);
+                                product.precoVenda = Funcoes.obterPrecoVenda(idfilial, produt.id, 0);
                                 product.idMarca = produt.idMarca;
                                 product.idGrupo = produt.idGrupo;
                                 if (!string.IsNullOrWhiteSpace(produt.refFabrica))
@@ -265,7 +264,7 @@ namespace RalvaRa.Controllers
                                 classification.idProduto = clas.idProduto;
                                 classification.sequencia = clas.sequencia;
                                 classification.descricao = clas.descricao;
-                                classification.precoVenda = Funcoes.Funcoes.obterPrecoVenda(idfilial, clas.idProduto, clas.id);
+                                classification.precoVenda = Funcoes.obterPrecoVenda(idfilial, clas.idProduto, clas.id);
                                 if (!string.IsNullOrWhiteSpace(clas.refFabrica))
                                     classification.refFabrica = clas.refFabrica;
                                 if (!string.IsNullOrWhiteSpace(clas.infComplementar))
@@ -300,7 +299,7 @@ namespace RalvaRa.Controllers
         public IHttpActionResult Images(Configuration configuracoes)
         {
             IHttpActionResult rOper;
-            if (!Funcoes.Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password))
+            if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password))
             {
                 rOper = NotFound();
             }
@@ -325,9 +324,8 @@ namespace RalvaRa.Controllers
                         if (configuracoes.dataUltimaSincronizacaoImagens == DateTime.MinValue)
                             configuracoes.dataUltimaSincronizacaoImagens = DateTime.Now;
                         configuracoes.dataUltimaSincronizacaoImagens = configuracoes.dataUltimaSincronizacaoImagens.AddMinutes(-5);
-                        // The change list here is filtered by the general sync date in the
-                        // request, not by the image date adjusted above.
-                        List<ESTOQUE_PRODUTOS_ALTERADOS_Result> estqs = banco.ESTOQUE_PRODUTOS_ALTERADOS(configuracoes.dataUltimaSincronizacao, idfilial, 1).ToList();
+                        // The change list here is filtered by the image date adjusted above.
+                        List<ESTOQUE_PRODUTOS_ALTERADOS_Result> estqs = banco.ESTOQUE_PRODUTOS_ALTERADOS(configuracoes.dataUltimaSincronizacaoImagens, idfilial, 1).ToList();
                         if (estqs.Count > 0)
                         {
                             foreach (ESTOQUE_PRODUTOS_ALTERADOS_Result prod in estqs)
@@ -346,7 +344,7 @@ namespace RalvaRa.Controllers
                                             product.ucom = produt.ucom;
                                         if (!string.IsNullOrWhiteSpace(produt.ncm))
                                             product.ncm = produt.ncm;
-                                        product.precoVenda = Funcoes.Funcoes.obterPrecoVenda(idfilial, produt.id, 0);
+                                        product.precoVenda = Funcoes.obterPrecoVenda(idfilial, produt.id, 0);
                                         product.idMarca = produt.idMarca;
                                         product.idGrupo = produt.idGrupo;
                                         if (!string.IsNullOrWhiteSpace(produt.refFabrica))
@@ -370,7 +368,7 @@ namespace RalvaRa.Controllers
 
                                         // Images are always resized here, since this branch runs
                                         // only when image sync is enabled.
-                                        product.imagem = Funcoes.Funcoes.redimensionarImagemProduto(produt.imagem);
+                                        product.imagem = Funcoes.redimensionarImagemProduto(produt.imagem);
                                         retorno.products.Add(product);
                                         if (!produt.idnSincronizadoApp.GetValueOrDefault(false))
                                             produt.idnSincronizadoApp = true;
@@ -387,7 +385,7 @@ namespace RalvaRa.Controllers
                                         classification.idProduto = clas.idProduto;
                                         classification.sequencia = clas.sequencia;
                                         classification.descricao = clas.descricao;
-                                        classification.precoVenda = Funcoes.Funcoes.obterPrecoVenda(idfilial, clas.idProduto, clas.id);
+                                        classification.precoVenda = Funcoes.obterPrecoVenda(idfilial, clas.idProduto, clas.id);
                                         if (!string.IsNullOrWhiteSpace(clas.refFabrica))
                                             classification.refFabrica = clas.refFabrica;
                                         if (!string.IsNullOrWhiteSpace(clas.infComplementar))
@@ -401,7 +399,7 @@ namespace RalvaRa.Controllers
                                         classification.idMarca = clas.idMarca;
                                         classification.idnBaixado = clas.idnBaixado.GetValueOrDefault(false);
                                         classification.qtdEstoque = prod.qtd.GetValueOrDefault(0);
-                                        classification.imagem = Funcoes.Funcoes.redimensionarImagemProduto(clas.imagem);
+                                        classification.imagem = Funcoes.redimensionarImagemProduto(clas.imagem);
 
                                         retorno.classifications.Add(classification);
                                         if (!clas.idnSincronizadoApp.GetValueOrDefault(false))
@@ -455,7 +453,7 @@ namespace RalvaRa.Controllers
                     {
                         Product4aw p4aw = new Product4aw();
                         p4aw.idProduto = prod.id;
-                        p4aw.precoVenda = Funcoes.Funcoes.obterPrecoVenda(classe.idFilial, prod.id, 0);
+                        p4aw.precoVenda = Funcoes.obterPrecoVenda(classe.idFilial, prod.id, 0);
 
                         // Stock for a product with no variants comes from the row whose variant id
                         // is null.
@@ -472,7 +470,7 @@ namespace RalvaRa.Controllers
                             Product4aw p4aw = new Product4aw();
                             p4aw.idProduto = prod.id;
                             p4aw.idProdutoClassificacao = clas.id;
-                            p4aw.precoVenda = Funcoes.Funcoes.obterPrecoVenda(classe.idFilial, prod.id, clas.id);
+                            p4aw.precoVenda = Funcoes.obterPrecoVenda(classe.idFilial, prod.id, clas.id);
 
                             EstoqueProdutos_Result estq = estqs.Where(c => c.idProduto == prod.id && c.idProdutoClassificacao == clas.id).FirstOrDefault();
                             if (estq != null)
@@ -522,7 +520,7 @@ namespace RalvaRa.Controllers
                     Product4aw p4aw = new Product4aw();
                     p4aw.idProduto = prod.idProduto.GetValueOrDefault(0);
                     p4aw.idProdutoClassificacao = prod.idProdutoClassificacao.GetValueOrDefault(0);
-                    p4aw.precoVenda = Funcoes.Funcoes.obterPrecoVenda(classe.idFilial, p4aw.idProduto, p4aw.idProdutoClassificacao);
+                    p4aw.precoVenda = Funcoes.obterPrecoVenda(classe.idFilial, p4aw.idProduto, p4aw.idProdutoClassificacao);
 
                     // Stock is filled only for rows with no variant id. Variant entries keep the
                     // default quantity.

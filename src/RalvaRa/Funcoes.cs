@@ -16,7 +16,7 @@ namespace RalvaRa
         public static decimal obterPrecoVenda(int idFilial, int idProdutoInf, int idProdutoClassificacaoInf = 0)
         {
 
-            LanriLinEntities db = new LanriLinEntities();
+            TryNFeOnlineEntities db = new TryNFeOnlineEntities();
 
             configuracoes configuracoes = db.configuracoes.FirstOrDefault();
 
@@ -102,7 +102,7 @@ namespace RalvaRa
         public static bool UsuarioValido(string usuario, string senha)
         {
 
-            LanriLinEntities db = new LanriLinEntities();
+            TryNFeOnlineEntities db = new TryNFeOnlineEntities();
 
             int codigoUsuario = 0;
             int.TryParse(usuario, out codigoUsuario);
