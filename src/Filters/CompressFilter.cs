@@ -15,6 +15,7 @@ namespace RalvaRa
         {
             HttpContent content = context.Response?.Content;
             string encoding = context.Request.Headers.AcceptEncoding
+                .Where(e => e.Quality != 0)
                 .Select(e => e.Value.ToLowerInvariant())
                 .FirstOrDefault(e => e == "gzip" || e == "deflate");
             if (content == null || encoding == null)

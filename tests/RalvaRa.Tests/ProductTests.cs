@@ -292,6 +292,7 @@ namespace RalvaRa.Tests
                 Assert.Equal(new[] { "gzip" }, zipped.Content.Headers.ContentEncoding);
                 Assert.Equal("application/json", zipped.Content.Headers.ContentType.MediaType);
                 Assert.Equal(json, Text(zipped, true));
+                Assert.Empty(Post(api, "gzip;q=0").Content.Headers.ContentEncoding);
             }
         }
     }
