@@ -1744,7 +1744,7 @@ namespace RalvaRa.Controllers
                                         perc = decimal.Round(perc, 4);
                                         decimal vDesc = perc * decimal.Round(ped.desconto, 4) / 100;
 
-                                        produtos[i].vDesc = decimal.Round(vDesc, 4);
+                                        produtos[i].vDesc = decimal.Round(vDesc, 2, MidpointRounding.AwayFromZero);
                                     }
 
                                     decimal valorDescPedido = ped.desconto;
