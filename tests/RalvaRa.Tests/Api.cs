@@ -1,6 +1,7 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Web.Http;
@@ -65,6 +66,12 @@ namespace RalvaRa.Tests
             string text = response.Content == null ? "" : response.Content.ReadAsStringAsync().Result;
             Assert.True(response.IsSuccessStatusCode, route + " answered " + (int)response.StatusCode + ": " + text);
             return text == "" ? null : JToken.Parse(text);
+        }
+
+        /// <summary>The values of a field (id by default) in a reply's list, in order.</summary>
+        public static int[] Ids(JToken list, string field = "id")
+        {
+            return list.Select(t => (int)t[field]).OrderBy(i => i).ToArray();
         }
 
         /// <summary>The body of a salesperson's sync request.</summary>

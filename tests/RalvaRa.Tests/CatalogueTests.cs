@@ -9,11 +9,6 @@ namespace RalvaRa.Tests
     {
         static readonly DateTime Since = new DateTime(2026, 6, 1, 10, 0, 0);
 
-        static int[] Ids(JToken list, string field = "id")
-        {
-            return list.Select(t => (int)t[field]).OrderBy(i => i).ToArray();
-        }
-
         [Fact]
         public void CitiesGetAll()
         {
@@ -21,7 +16,7 @@ namespace RalvaRa.Tests
             {
                 api.Sql("INSERT INTO cidade (id, descricao, uf, codnacional) VALUES (1, 'CURITIBA', 'PR', 4106902), (2, 'SANTOS', 'SP', 3548500)");
                 JToken cities = api.Call("api/Cities/GetAll", Api.Sync());
-                Assert.Equal(new[] { 1, 2 }, Ids(cities));
+                Assert.Equal(new[] { 1, 2 }, Api.Ids(cities));
                 Assert.Equal("SP", (string)cities.Single(c => (int)c["id"] == 2)["uf"]);
             }
         }
@@ -67,12 +62,12 @@ namespace RalvaRa.Tests
                 api.Sql("INSERT INTO CondicaoPagamento (id, descricao, idnUtilizaApp, dataUltimaAlteracao) VALUES " +
                         "(1, 'A VISTA', 1, '2026-05-01 00:00:00'), (2, '30 DIAS', NULL, '2026-06-01 10:00:00'), (3, '30/60', 0, '2026-06-01 10:00:01')");
                 JToken all = api.Call("api/PaymentConditions/GetAll", Api.Sync());
-                Assert.Equal(new[] { 1, 2, 3 }, Ids(all));
+                Assert.Equal(new[] { 1, 2, 3 }, Api.Ids(all));
                 Assert.True((bool)all[0]["idnUtilizaApp"]);
                 Assert.False((bool)all[1]["idnUtilizaApp"]);
 
                 JToken changed = api.Call("api/PaymentConditions/GetModify", Api.Sync(Since));
-                Assert.Equal(new[] { 3 }, Ids(changed));
+                Assert.Equal(new[] { 3 }, Api.Ids(changed));
             }
         }
 
@@ -82,7 +77,7 @@ namespace RalvaRa.Tests
             using (Api api = new Api())
             {
                 api.Sql("INSERT INTO FormaPagamento (id, descricao, dataUltimaAlteracao) VALUES (1, 'DINHEIRO', '2026-05-01 00:00:00'), (2, 'PIX', '2026-06-02 00:00:00')");
-                Assert.Equal(new[] { 1, 2 }, Ids(api.Call("api/PaymentForms/GetAll", Api.Sync())));
+                Assert.Equal(new[] { 1, 2 }, Api.Ids(api.Call("api/PaymentForms/GetAll", Api.Sync())));
                 JToken changed = api.Call("api/PaymentForms/GetModify", Api.Sync(Since));
                 Assert.Equal("PIX", (string)changed.Single()["descricao"]);
             }
@@ -97,11 +92,11 @@ namespace RalvaRa.Tests
                         "INSERT INTO ProdutoComplementoGrupo (idProdutoComplemento, idProdutoGrupo) VALUES (1, 10), (2, 10), (2, 11)");
                 JToken all = api.Call("api/ProductComplements/GetAll", Api.Sync());
                 Assert.Equal(3.5m, (decimal)all.Single(c => (int)c["id"] == 1)["valor"]);
-                Assert.Equal(new[] { 10 }, Ids(all.Single(c => (int)c["id"] == 1)["productComplementGroups"], "idProdutoGrupo"));
+                Assert.Equal(new[] { 10 }, Api.Ids(all.Single(c => (int)c["id"] == 1)["productComplementGroups"], "idProdutoGrupo"));
 
                 JToken changed = api.Call("api/ProductComplements/GetModify", Api.Sync(Since)).Single();
                 Assert.Equal(2, (int)changed["id"]);
-                Assert.Equal(new[] { 10, 11 }, Ids(changed["productComplementGroups"], "idProdutoGrupo"));
+                Assert.Equal(new[] { 10, 11 }, Api.Ids(changed["productComplementGroups"], "idProdutoGrupo"));
             }
         }
 
@@ -127,7 +122,7 @@ namespace RalvaRa.Tests
             using (Api api = new Api())
             {
                 api.Sql("INSERT INTO produtoUnidade (id, idProduto, unidademedida, fatorConversao, dataUltimaAlteracao) VALUES (1, 5, 'CX', 12, '2026-05-01 00:00:00'), (2, 5, 'FD', 0.125, '2026-06-02 00:00:00')");
-                Assert.Equal(new[] { 1, 2 }, Ids(api.Call("api/ProductUnits/GetAll", Api.Sync())));
+                Assert.Equal(new[] { 1, 2 }, Api.Ids(api.Call("api/ProductUnits/GetAll", Api.Sync())));
                 JToken changed = api.Call("api/ProductUnits/GetModify", Api.Sync(Since)).Single();
                 Assert.Equal("FD", (string)changed["unidadeMedida"]);
                 Assert.Equal(0.125m, (decimal)changed["fatorConversao"]);
@@ -159,7 +154,7 @@ namespace RalvaRa.Tests
                 api.Sql("INSERT INTO RegistrosRemovidos (idRegistroExcluido, indTipoRegistro, dataExclusao) VALUES " +
                         "(1, 'ProdutoUnidade', '2026-05-31 23:59:59'), (2, 'ProdutoUnidade', '2026-06-01 10:00:00'), (3, 'Produto', '2026-06-02 00:00:00'), (4, 'ProdutoUnidade', '2026-06-02 00:00:00')");
                 JToken removed = api.Call("api/RemovedRegisters/GetAll", Api.Sync(Since));
-                Assert.Equal(new[] { 2, 4 }, Ids(removed, "idRegistro"));
+                Assert.Equal(new[] { 2, 4 }, Api.Ids(removed, "idRegistro"));
                 Assert.All(removed, r => Assert.Equal("ProdutoUnidade", (string)r["tipoRegistro"]));
             }
         }
@@ -170,7 +165,7 @@ namespace RalvaRa.Tests
             using (Api api = new Api())
             {
                 api.Sql("INSERT INTO Servico (id, descricao, valorAVista, dataUltimaAlteracao) VALUES (1, 'INSTALACAO', 80, '2026-05-01 00:00:00'), (2, 'REVISAO', 45.9, '2026-06-02 00:00:00')");
-                Assert.Equal(new[] { 1, 2 }, Ids(api.Call("api/Services/GetAll", Api.Sync())));
+                Assert.Equal(new[] { 1, 2 }, Api.Ids(api.Call("api/Services/GetAll", Api.Sync())));
                 JToken changed = api.Call("api/Services/GetModify", Api.Sync(Since)).Single();
                 Assert.Equal(45.9m, (decimal)changed["preco"]);
             }

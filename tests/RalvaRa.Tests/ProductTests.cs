@@ -23,7 +23,6 @@ namespace RalvaRa.Tests
 
         static JToken ById(JToken list, int id) { return list.Single(t => (int)t["id"] == id); }
 
-        static int[] Ids(JToken list, string field = "id") { return list.Select(t => (int)t[field]).OrderBy(i => i).ToArray(); }
 
         static object ImageSync(DateTime since, DateTime sinceImages)
         {
@@ -101,10 +100,10 @@ namespace RalvaRa.Tests
 
                 JToken reply = api.Call("api/Products/GetAll", Api.Sync());
 
-                Assert.Equal(new[] { 1, 4 }, Ids(reply["products"]));
+                Assert.Equal(new[] { 1, 4 }, Api.Ids(reply["products"]));
                 Assert.Equal(7m, (decimal)ById(reply["products"], 1)["qtdEstoque"]);
                 Assert.Equal(5m, (decimal)ById(reply["products"], 1)["precoVenda"]);
-                Assert.Equal(new[] { 10 }, Ids(reply["classifications"]));
+                Assert.Equal(new[] { 10 }, Api.Ids(reply["classifications"]));
                 Assert.Equal(4m, (decimal)ById(reply["classifications"], 10)["qtdEstoque"]);
                 Assert.Equal("1,4", api.Sql("SELECT group_concat(id) FROM (SELECT id FROM produto WHERE idnSincronizadoApp = 1 ORDER BY id)"));
                 Assert.Equal("10", api.Sql("SELECT group_concat(id) FROM ProdutoClassificacao WHERE idnSincronizadoApp = 1"));
@@ -166,7 +165,7 @@ namespace RalvaRa.Tests
                     Stock + "(2,1,1,NULL,3,'2024-01-01 00:00:00')");
 
                 JToken reply = api.Call("api/Products/GetModify", Api.Sync(At.AddMinutes(4)));
-                Assert.Equal(new[] { 1 }, Ids(reply["products"]));
+                Assert.Equal(new[] { 1 }, Api.Ids(reply["products"]));
                 Assert.Equal(3m, (decimal)ById(reply["products"], 1)["qtdEstoque"]);
                 Assert.Equal(5m, (decimal)ById(reply["products"], 1)["precoVenda"]);
                 Assert.Equal(1L, api.Count("SELECT COUNT(*) FROM produto WHERE idnSincronizadoApp = 1 AND id = 1"));
@@ -187,9 +186,9 @@ namespace RalvaRa.Tests
 
                 JToken reply = api.Call("api/Products/GetModify", Api.Sync(At));
 
-                Assert.Equal(new[] { 2, 6 }, Ids(reply["products"]));        // 3 moved in branch 1, 4 in account 2, 5 is not for resale
+                Assert.Equal(new[] { 2, 6 }, Api.Ids(reply["products"]));        // 3 moved in branch 1, 4 in account 2, 5 is not for resale
                 Assert.Equal(5m, (decimal)ById(reply["products"], 2)["qtdEstoque"]);  // whole stock, not just the new move
-                Assert.Equal(new[] { 60 }, Ids(reply["classifications"]));
+                Assert.Equal(new[] { 60 }, Api.Ids(reply["classifications"]));
                 Assert.Equal(2m, (decimal)ById(reply["classifications"], 60)["qtdEstoque"]);
                 Assert.Equal(9m, (decimal)ById(reply["classifications"], 60)["precoVenda"]);
                 Assert.Equal("60", api.Sql("SELECT group_concat(id) FROM ProdutoClassificacao WHERE idnSincronizadoApp = 1"));
