@@ -314,11 +314,11 @@ namespace RalvaRa.Controllers
             // null and the next line throws.
             configuracoes configuracoes = modelo.configuracoes.FirstOrDefault();
 
-            // ultimoCodigoParceiro is only read here, never advanced, so while it is above 0 every
-            // call returns the same id. Otherwise the next id is the highest partner id plus 1,
+            // While ultimoCodigoParceiro is above 0 it is advanced to the id handed out, and the
+            // caller's save stores it. Otherwise the next id is the highest partner id plus 1,
             // for example a maximum of 250 gives 251.
             if (configuracoes.ultimoCodigoParceiro.GetValueOrDefault(0) > 0)
-                return configuracoes.ultimoCodigoParceiro.GetValueOrDefault(0) + 1;
+                return (++configuracoes.ultimoCodigoParceiro).Value;
             else
                 return modelo.parceiro.Select(c => (int)c.id).Max() + 1;
         }

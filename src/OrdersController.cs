@@ -76,7 +76,7 @@ namespace RalvaRa.Controllers
                             produtoAdd.sequenciaClassificacao = produto.ProdutoClassificacao.sequencia;
                         produtoAdd.descricao = produto.descricaoProduto;
                         produtoAdd.qtd = produto.quantidade;
-                        produtoAdd.vlrUnitario = produto.valor;
+                        produtoAdd.vlrUnitario = produto.precoUnitario;
                         produtoAdd.vlrTotal = produto.total;
                         produtoAdd.vlrDesconto = produto.desconto;
                         produtoAdd.dataHora = produto.dataHora;
@@ -99,7 +99,7 @@ namespace RalvaRa.Controllers
                         servicoAdd.idServico = serv.idServico;
                         servicoAdd.descricao = serv.descricaoServico;
                         servicoAdd.qtd = serv.quantidade;
-                        servicoAdd.vlrUnitario = serv.valor;
+                        servicoAdd.vlrUnitario = serv.precoUnitario;
                         servicoAdd.vlrTotal = serv.total;
                         servicoAdd.vlrDesconto = serv.desconto;
 
@@ -435,7 +435,7 @@ namespace RalvaRa.Controllers
                                 produtoAdd.sequenciaClassificacao = produto.ProdutoClassificacao.sequencia;
                             produtoAdd.descricao = produto.descricaoProduto;
                             produtoAdd.qtd = produto.quantidade;
-                            produtoAdd.vlrUnitario = produto.valor;
+                            produtoAdd.vlrUnitario = produto.precoUnitario;
                             produtoAdd.vlrTotal = produto.total;
                             produtoAdd.vlrDesconto = produto.desconto;
                             produtoAdd.dataHora = produto.dataHora;
@@ -458,7 +458,7 @@ namespace RalvaRa.Controllers
                             servicoAdd.idServico = serv.idServico;
                             servicoAdd.descricao = serv.descricaoServico;
                             servicoAdd.qtd = serv.quantidade;
-                            servicoAdd.vlrUnitario = serv.valor;
+                            servicoAdd.vlrUnitario = serv.precoUnitario;
                             servicoAdd.vlrTotal = serv.total;
                             servicoAdd.vlrDesconto = serv.desconto;
 
@@ -1515,6 +1515,9 @@ namespace RalvaRa.Controllers
                     if (idOperacao == 0)
                         return Ok("erro. Operacao nao definida nas configuracoes");
 
+                    // The orders of one batch are saved at the end: number them on from the first.
+                    int numeroPedido = obterNumeroPedidoSaida(idEmitente);
+
                     foreach (Order4aw ped in classe.Pedidos)
                     {
                         if (!string.IsNullOrWhiteSpace(ped.codeOrder))
@@ -1531,7 +1534,7 @@ namespace RalvaRa.Controllers
                         }
 
                         pedido P = new pedido();
-                        P.numeroPedido = obterNumeroPedidoSaida(idEmitente);
+                        P.numeroPedido = numeroPedido++;
                         if (idEmitente > 0)
                             P.idEmitente = idEmitente;
                         if (!string.IsNullOrWhiteSpace(ped.codeOrder))
@@ -1541,8 +1544,9 @@ namespace RalvaRa.Controllers
                         {
                             OrderCustomer parc = ped.orderCustomer.FirstOrDefault();
 
+                            string cpfCnpj = Funcoes.removeFormatacao(parc.cpfCnpj);
                             parceiro P_Parc = modelo.parceiro.Where(
-                                c => c.cpfcnpj == parc.cpfCnpj
+                                c => c.cpfcnpj == cpfCnpj
                             ).FirstOrDefault();
 
                             if (P_Parc == null)
@@ -1920,7 +1924,7 @@ namespace RalvaRa.Controllers
             configuracoes config = modelo.configuracoes.FirstOrDefault();
 
             if (config.ultimoCodigoParceiro.GetValueOrDefault(0) > 0)
-                return (config.ultimoCodigoParceiro.GetValueOrDefault(0) + 1);
+                return (++config.ultimoCodigoParceiro).Value;
             else
                 return modelo.parceiro.Select(c => c.id).Max() + 1;
         }

@@ -522,10 +522,8 @@ namespace RalvaRa.Controllers
                     p4aw.idProdutoClassificacao = prod.idProdutoClassificacao.GetValueOrDefault(0);
                     p4aw.precoVenda = Funcoes.obterPrecoVenda(classe.idFilial, p4aw.idProduto, p4aw.idProdutoClassificacao);
 
-                    // Stock is filled only for rows with no variant id. Variant entries keep the
-                    // default quantity.
-                    if (prod.idProdutoClassificacao.GetValueOrDefault(0) == 0)
-                        p4aw.qtdEstoque = prod.qtd.GetValueOrDefault(0);
+                    // Each entry, product or variant, carries the stock of its own row.
+                    p4aw.qtdEstoque = prod.qtd.GetValueOrDefault(0);
 
                     retorno.Add(p4aw);
                 }

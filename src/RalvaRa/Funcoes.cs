@@ -272,7 +272,8 @@ namespace RalvaRa
 
                         using (Bitmap fimg = new Bitmap(b3))
                         {
-                            fimg.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+                            if (image.HorizontalResolution > 0 && image.VerticalResolution > 0)
+                                fimg.SetResolution(image.HorizontalResolution, image.VerticalResolution);
                             Graphics g4 = Graphics.FromImage(fimg);
 
                             System.Drawing.Imaging.ImageAttributes att = new System.Drawing.Imaging.ImageAttributes();

@@ -97,6 +97,11 @@ namespace RalvaRa.Tests
                 Assert.True((bool)reply[2]["idnBaixado"]);
                 Assert.Equal("JOAO|F||7", api.Sql("SELECT razaosocial || '|' || tipopessoa || '|' || IFNULL(idCidade, '') || '|' || idVendedor FROM parceiro WHERE id = 32"));
                 Assert.Equal("J|4", api.Sql("SELECT tipopessoa || '|' || idCidade FROM parceiro WHERE id = 33"));
+
+                // A set last partner code is advanced for each new customer.
+                api.Sql("UPDATE configuracoes SET ultimoCodigoParceiro = 100");
+                Assert.Equal(new[] { 101, 102 }, api.Call("api/Customers/Add", body).Take(2).Select(c => (int)c["idBD"]));
+                Assert.Equal(102L, api.Count("SELECT ultimoCodigoParceiro FROM configuracoes"));
             }
         }
     }

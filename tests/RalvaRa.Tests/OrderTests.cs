@@ -67,16 +67,17 @@ namespace RalvaRa.Tests
             api.Sql("INSERT INTO OrdemServicoProduto (idOrdemServico, idProduto, idProdutoClassificacao, descricaoProduto, quantidade, precoUnitario, valor, desconto, total, custoTotal, dataHora) " +
                 "VALUES (5, 1, 4, 'PARAFUSO', 2, 10, 20, 2, 18, 0, '2025-03-10 14:20:30');" +
                 "INSERT INTO OrdemServicoServico (idOrdemServico, idServico, descricaoServico, quantidade, precoUnitario, valor, desconto, total, custoTotal, dataHora) " +
-                "VALUES (5, 3, 'MONTAGEM', 1, 50, 50, 0, 50, 0, '2025-03-10 14:20:30')");
+                "VALUES (5, 3, 'MONTAGEM', 2, 25, 50, 0, 50, 0, '2025-03-10 14:20:30')");
 
             JToken all = GetAll();
             Assert.Equal(new[] { 5 }, Ids(all));
             Assert.Equal("15|CLIENTE|14:20:30|True|False|68", J(all[0], "numeroPedido descricaoParceiro horaPedido idnOrdemServico idnFaturadoEncerrado valorPedido"));
-            Assert.Equal("1|4|2|2|2|18|5", J(all[0]["orderProducts"][0], "idProduto idProdutoClasse sequenciaClassificacao qtd vlrDesconto vlrTotal idPedidoBD"));
-            Assert.Equal("3|MONTAGEM|50", J(all[0]["orderServices"][0], "idServico descricao vlrTotal"));
+            Assert.Equal("1|4|2|2|10|2|18|5", J(all[0]["orderProducts"][0], "idProduto idProdutoClasse sequenciaClassificacao qtd vlrUnitario vlrDesconto vlrTotal idPedidoBD"));
+            Assert.Equal("3|MONTAGEM|25|50", J(all[0]["orderServices"][0], "idServico descricao vlrUnitario vlrTotal"));
 
             JToken reply = GetModify(DateTime.Now, NewOs(Screws));
             Assert.Equal(new[] { 5, 7 }, Ids(reply));
+            Assert.Equal("10|25", J(reply[0], "orderProducts[0].vlrUnitario orderServices[0].vlrUnitario"));
             Assert.Equal("7|7|7", J(reply[1], "numeroPedido orderProducts[0].idPedidoBD orderServices[0].idPedidoBD"));
             Assert.Equal("7|1|7|20|2025-03-11 09:15:00|30|50|80|8|72|Aberta", Get("numeroOS serieOS idRepresentante idParceiro dataHora valorProdutos valorServicos valorTotal descontoTotal totalGeralLiquido status", "OrdemServico WHERE id = 7"));
             Assert.Equal(reply[1]["orderProducts"][0]["idBD"] + "|4|CX|3|10|30|3|27", Get("id idProdutoClassificacao ucom quantidade precoUnitario valor desconto total", "OrdemServicoProduto WHERE idOrdemServico = 7"));
@@ -290,9 +291,14 @@ namespace RalvaRa.Tests
                 Assert.Equal("true", SendOrders(Web(code, customer)));
                 return api.Count("SELECT idParceiro FROM pedido WHERE numeroPedidoEcommerce = '" + code + "'");
             };
-            Assert.Equal(20L, send("W-1", new { cpfCnpj = "12345678901" }));
+            Assert.Equal(20L, send("W-1", new { cpfCnpj = "123.456.789-01" }));  // stored unformatted
             Assert.Equal(21L, send("W-2", new { cpfCnpj = "98765432100" }));
             Assert.Equal("NÃO INFORMADA|NÃO INFORMADA|F", Get("razaosocial fantasia tipopessoa", "parceiro WHERE id = 21"));
+
+            // One batch: each order numbered after the previous, each new customer after the set last partner code.
+            api.Sql("UPDATE configuracoes SET ultimoCodigoParceiro = 100");
+            Assert.Equal("true", SendOrders(Web("W-3", new { cpfCnpj = "111" }), Web("W-4", new { cpfCnpj = "222" })));
+            Assert.Equal("1|20;2|21;3|101;4|102", Get("numeroPedido idParceiro", "pedido"));
         }
 
         [Fact]

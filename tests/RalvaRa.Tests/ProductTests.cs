@@ -34,14 +34,15 @@ namespace RalvaRa.Tests
             return new { palavraChave = key, idFilial = filial, idContaEstoque = conta, dataUltimaSincronizacao = date };
         }
 
-        static byte[] Png(int width, int height)
+        /// <summary>A red picture; a JPEG saved by Mono's System.Drawing has no resolution (JFIF density units 0).</summary>
+        static byte[] Picture(int width, int height, ImageFormat format)
         {
             using (Bitmap bitmap = new Bitmap(width, height))
             using (Graphics g = Graphics.FromImage(bitmap))
             using (MemoryStream stream = new MemoryStream())
             {
                 g.Clear(Color.Red);
-                bitmap.Save(stream, ImageFormat.Png);
+                bitmap.Save(stream, format);
                 return stream.ToArray();
             }
         }
@@ -203,8 +204,8 @@ namespace RalvaRa.Tests
                 api.Sql("UPDATE configuracoes SET idnAppSincronizarImagemProdutos = 1;" +
                     "INSERT INTO produto (id, descricao, idnRevenda, dataUltimaAlteracao) VALUES (1,'A',1,'2024-05-01 10:00:00');" +
                     "INSERT INTO ProdutoClassificacao (id, idProduto, sequencia, dataUltimaAlteracao) VALUES (10,1,1,'2024-05-01 10:00:00')");
-                StoreImage("produto", 1, Png(500, 300));
-                StoreImage("ProdutoClassificacao", 10, Png(300, 500));
+                StoreImage("produto", 1, Picture(500, 300, ImageFormat.Png));
+                StoreImage("ProdutoClassificacao", 10, Picture(300, 500, ImageFormat.Jpeg));
 
                 // The general sync date is after the change; only the image date counts.
                 JToken reply = api.Call("api/Products/GetImages", ImageSync(At.AddDays(1), At.AddMinutes(4)));
@@ -222,7 +223,7 @@ namespace RalvaRa.Tests
             {
                 api.Sql("UPDATE configuracoes SET idnAppSincronizarImagemProdutos = 1;" +
                     "INSERT INTO produto (id, descricao, idnRevenda, dataUltimaAlteracao) VALUES (1,'A',1,'2024-05-01 10:00:00')");
-                StoreImage("produto", 1, Png(500, 300));
+                StoreImage("produto", 1, Picture(500, 300, ImageFormat.Png));
 
                 JToken reply = api.Call("api/Products/GetImages", ImageSync(At.AddDays(-1), At.AddMinutes(6)));
                 Assert.Empty(reply["products"]);
@@ -264,12 +265,13 @@ namespace RalvaRa.Tests
                 api.Sql("INSERT INTO produto (id, descricao, vuncom, idnRevenda, dataUltimaAlteracao) VALUES (1,'A',5,1,'2024-05-01 10:00:00'),(2,'B',6,1,NULL),(3,'C',7,1,NULL);" +
                     "INSERT INTO ProdutoClassificacao (id, idProduto, sequencia, vuncom, dataUltimaAlteracao) VALUES (20,2,1,8,'2024-05-01 10:00:00');" +
                     Price + "(3,1,NULL,'2024-01-01 00:00:00',11);" +
-                    Stock + "(3,2,1,NULL,6,'2024-01-01 00:00:00'),(3,2,3,NULL,1,'2024-05-01 10:00:00'),(3,1,3,NULL,5,'2024-05-01 10:00:00')");
+                    Stock + "(3,2,1,NULL,6,'2024-01-01 00:00:00'),(3,2,3,NULL,1,'2024-05-01 10:00:00'),(3,1,3,NULL,5,'2024-05-01 10:00:00'),(3,2,2,20,5,'2024-01-01 00:00:00')");
 
                 JArray reply = (JArray)api.Call("api/Products/GetModifyProductsInfo", Feed(3, 2, At.AddMinutes(-1)));
 
-                Assert.Equal(new[] { "1/0:11/6", "2/20:8", "3/0:7/1" },
-                    reply.Select(t => t["idProduto"] + "/" + t["idProdutoClassificacao"] + ":" + (decimal)t["precoVenda"] + ((int)t["idProdutoClassificacao"] == 0 ? "/" + (decimal)t["qtdEstoque"] : "")).OrderBy(s => s));
+                // A variant carries its own stock, as a product does.
+                Assert.Equal(new[] { "1/0:11/6", "2/20:8/5", "3/0:7/1" },
+                    reply.Select(t => t["idProduto"] + "/" + t["idProdutoClassificacao"] + ":" + (decimal)t["precoVenda"] + "/" + (decimal)t["qtdEstoque"]).OrderBy(s => s));
                 Assert.Empty(api.Call("api/Products/GetModifyProductsInfo", Feed(3, 2, At)));  // no five-minute margin here
                 Assert.Equal(HttpStatusCode.NotFound, api.Send("api/Products/GetModifyProductsInfo", Feed(3, 2)).StatusCode);
                 Assert.Equal(HttpStatusCode.NotFound, api.Send("api/Products/GetModifyProductsInfo", Feed(3, 2, At, "x")).StatusCode);
