@@ -19,6 +19,7 @@ namespace RalvaRa.Controllers
                 return NotFound();
 
             TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(lanriLinEntities);
 
             List<cidade> listaCidade = lanriLinEntities.cidade.ToList();
             List<Cities> lc = new List<Cities>();

@@ -16,6 +16,7 @@ namespace RalvaRa.Controllers
         {
 
             TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(lanriLinEntities);
 
             configuracoes configuracao = lanriLinEntities.configuracoes.FirstOrDefault();
 
@@ -47,6 +48,7 @@ namespace RalvaRa.Controllers
         {
 
             TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(lanriLinEntities);
 
             configuracoes configuracao = lanriLinEntities.configuracoes.FirstOrDefault();
 
@@ -71,6 +73,7 @@ namespace RalvaRa.Controllers
         {
 
             TryNFeOnlineEntities lanriLinEntities = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(lanriLinEntities);
 
             configuracoes configuracao = lanriLinEntities.configuracoes.FirstOrDefault();
 

@@ -31,6 +31,7 @@ namespace RalvaRa.Controllers
             int.TryParse(configuracoes.usuario, out idVendedor);
 
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
             List<CustomerShopping> customers = new List<CustomerShopping>();
 
             // This assumes a configuration row exists; with none, classeConfiguracoes is null and
@@ -126,6 +127,7 @@ namespace RalvaRa.Controllers
             int.TryParse(configuracoes.usuario, out idVendedor);
 
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
             List<CustomerShopping> customers = new List<CustomerShopping>();
 
             configuracoes classeConfiguracoes = modelo.configuracoes.FirstOrDefault();

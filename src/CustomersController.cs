@@ -27,6 +27,7 @@ namespace RalvaRa.Controllers
                 return NotFound();
 
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
 
             // Only clients or sales reps that are not written off are sent; a null idnBaixado
             // counts as active.
@@ -131,11 +132,13 @@ namespace RalvaRa.Controllers
             int.TryParse(classe.usuario, out idVendedor);
 
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
 
             // The last-sync time is moved back 5 minutes so changes made close to the previous
             // sync are sent again instead of being missed; duplicates are matched by idBD on the
-            // app.
-            classe.dataUltimaSincronizacao = classe.dataUltimaSincronizacao.AddMinutes(-5);
+            // app. With no previous sync every changed partner is sent.
+            if (classe.dataUltimaSincronizacao != DateTime.MinValue)
+                classe.dataUltimaSincronizacao = classe.dataUltimaSincronizacao.AddMinutes(-5);
 
             // The changed partners are read before the new customers are inserted, so the
             // customers saved in this request are not returned twice.

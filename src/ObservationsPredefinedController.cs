@@ -23,6 +23,7 @@ namespace RalvaRa.Controllers
                 return NotFound();
 
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
 
             List<ObservationsPredefined> lstClass = new List<ObservationsPredefined>();
             List<RalvaRa.Models.ObservacoesPreDefinidas> lstObservacao = modelo.ObservacoesPreDefinidas.ToList();

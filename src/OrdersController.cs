@@ -1,6 +1,7 @@
 using System;
 using System.Data.Entity;
 using System.Linq;
+using System.Net.Http;
 using System.Web.Http;
 using System.Collections.Generic;
 using RalvaRa.Models;
@@ -22,6 +23,7 @@ namespace RalvaRa.Controllers
             int idVendedor = 0;
             int.TryParse(configuracoes.usuario, out idVendedor);
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
 
             var config = modelo.configuracoes.FirstOrDefault();
 
@@ -228,7 +230,7 @@ namespace RalvaRa.Controllers
                     orderAdd.idBD = ped.id;
                     orderAdd.numeroPedido = ped.numeroPedido.GetValueOrDefault();
                     orderAdd.idParceiro = ped.idParceiro.GetValueOrDefault();
-                    orderAdd.descricaoParceiro = ped.parceiro.razaosocial;
+                    orderAdd.descricaoParceiro = ped.parceiro?.razaosocial;
                     orderAdd.idVendedor = ped.idParceiroVendedor.GetValueOrDefault();
                     orderAdd.dataPedido = new DateTime(
                         ped.dataPedido.Value.Year, 
@@ -372,10 +374,13 @@ namespace RalvaRa.Controllers
             classe.idVendedor = idVendedorUsuario;
 
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
 
             configuracoes config = modelo.configuracoes.FirstOrDefault();
 
             List<Order> orders = new List<Order>();
+            // Each order sent is saved whole or not at all.
+            DbContextTransaction transacao = null;
 
             try
             {
@@ -483,6 +488,7 @@ namespace RalvaRa.Controllers
 
                         foreach (Order ped in classe.Pedidos)
                         {
+                            transacao = modelo.Database.BeginTransaction();
                             decimal valorProds = 0;
                             decimal valorServs = 0;
                             decimal descProds = 0;
@@ -548,8 +554,7 @@ namespace RalvaRa.Controllers
                             if (os.numeroOS == null || os.numeroOS == 0)
                             {
                                 os.numeroOS = os.id;
-                                if (ped.orderProducts == null && ped.orderServices == null)
-                                    modelo.SaveChanges();
+                                modelo.SaveChanges();
                             }
 
                             ped.idBD = os.id;
@@ -565,6 +570,7 @@ namespace RalvaRa.Controllers
 
                                     if (prd == null)
                                     {
+                                        produtosRemover.Add(prod);
                                         continue;
                                     }
 
@@ -650,6 +656,7 @@ namespace RalvaRa.Controllers
                                 }
                             }
 
+                            transacao.Commit();
                             orders.Add(ped);
                         }
                     }
@@ -748,6 +755,7 @@ namespace RalvaRa.Controllers
 
                         foreach (Order ped in classe.Pedidos)
                         {
+                            transacao = modelo.Database.BeginTransaction();
                             pedido P = new pedido();
 
                             P.numeroPedido = obterNumeroPedidoSaida(idEmitentePadrao);
@@ -823,6 +831,7 @@ namespace RalvaRa.Controllers
 
                                     if (produto == null)
                                     {
+                                        produtosRemover.Add(prod);
                                         continue;
                                     }
 
@@ -887,6 +896,7 @@ namespace RalvaRa.Controllers
                                 }
                             }
 
+                            transacao.Commit();
                             orders.Add(ped);
                         }
                     }
@@ -911,7 +921,7 @@ namespace RalvaRa.Controllers
                         orderAdd.idBD = ped.id;
                         orderAdd.numeroPedido = ped.numeroPedido.GetValueOrDefault();
                         orderAdd.idParceiro = ped.idParceiro.GetValueOrDefault();
-                        orderAdd.descricaoParceiro = ped.parceiro.razaosocial;
+                        orderAdd.descricaoParceiro = ped.parceiro?.razaosocial;
                         orderAdd.idVendedor = ped.idParceiroVendedor.GetValueOrDefault();
                         orderAdd.dataPedido = new DateTime(
                             ped.dataPedido.Value.Year,
@@ -1081,6 +1091,7 @@ namespace RalvaRa.Controllers
                         {
                             if (ped.idBD == 0) // se idBD == 0 entao é inclusão
                             {
+                                transacao = modelo.Database.BeginTransaction();
                                 pedido P = new pedido();
 
                                 P.numeroPedido = obterNumeroPedidoSaida(idEmitentePadrao);
@@ -1155,6 +1166,7 @@ namespace RalvaRa.Controllers
 
                                         if (produto == null)
                                         {
+                                            produtosRemover.Add(prod);
                                             continue;
                                         }
 
@@ -1294,11 +1306,15 @@ namespace RalvaRa.Controllers
                                     }
                                 }
 
+                                transacao.Commit();
                                 orders.Add(ped);
                             }
                             else // Senao atualiza o pedido do Tryapp.
                             {
                                 pedido PedAlterar = modelo.pedido.Where(c => c.id == ped.idBD).FirstOrDefault();
+                                if (PedAlterar == null)
+                                    continue;
+                                transacao = modelo.Database.BeginTransaction();
                                 PedAlterar.numeroMesa = ped.numeroMesa;
                                 PedAlterar.idnCancelado = ped.idnCancelado;
                                 PedAlterar.idnSincronizadoApp = true;
@@ -1474,6 +1490,7 @@ namespace RalvaRa.Controllers
                                     }
                                 }
 
+                                transacao.Commit();
                                 orders.Add(ped);
                             }
                         }
@@ -1482,6 +1499,8 @@ namespace RalvaRa.Controllers
             }
             catch (Exception ex)
             {
+                transacao?.Dispose();
+                return InternalServerError(ex);
             }
             
             return Ok(orders);
@@ -1491,12 +1510,13 @@ namespace RalvaRa.Controllers
         [Route("SendOrders")]
         public IHttpActionResult Send(Orders4aw classe)
         {
-            if (classe.palavraChave != "PALAVRA_CHAVE_PLACEHOLDER")
+            if (classe.palavraChave != System.Configuration.ConfigurationManager.AppSettings["palavraChavePedidos"])
             {
                 return NotFound();
             }
 
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
 
             configuracoes config = modelo.configuracoes.FirstOrDefault();
 
@@ -1801,7 +1821,7 @@ namespace RalvaRa.Controllers
         [Route("SearchOrder")]
         public IHttpActionResult Search(Order4awCancel classe)
         {
-            if (classe.palavraChave != "PALAVRA_CHAVE_PLACEHOLDER")
+            if (classe.palavraChave != System.Configuration.ConfigurationManager.AppSettings["palavraChavePedidos"])
             {
                 return NotFound();
             }
@@ -1845,7 +1865,7 @@ namespace RalvaRa.Controllers
         [Route("CancelOrder")]
         public IHttpActionResult Cancel(Order4awCancel classe)
         {
-            if (classe.palavraChave != "PALAVRA_CHAVE_PLACEHOLDER")
+            if (classe.palavraChave != System.Configuration.ConfigurationManager.AppSettings["palavraChavePedidos"])
             {
                 return NotFound();
             }
@@ -1885,6 +1905,7 @@ namespace RalvaRa.Controllers
             if(idEmitente > 0)
             {
                 TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+                Request.RegisterForDispose(modelo);
 
                 int numeroPedido = modelo.pedido
                     .Where(ped => ped.idEmitente == idEmitente && ped.tipoPedido == 1)
@@ -1903,8 +1924,9 @@ namespace RalvaRa.Controllers
         private int obterNumeroPersonalizadoOS(int idEmitente, int idOperacao)
         {
             TryNFeOnlineEntities modelo = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(modelo);
 
-            string serie = modelo.operacao.Where(c => c.id == idOperacao).FirstOrDefault().serie;
+            string serie = modelo.operacao.Where(c => c.id == idOperacao).FirstOrDefault()?.serie;
 
             if (string.IsNullOrWhiteSpace(serie))
                 serie = "1";

@@ -31,6 +31,7 @@ namespace RalvaRa.Controllers
             // The context is never disposed here, so its connection is left for the collector to
             // release.
             var dbCF = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(dbCF);
             var listFull = new List<PaymentCondition>();
             var list = dbCF.CondicaoPagamento.ToList();
 
@@ -61,6 +62,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             var dbCF = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(dbCF);
             var listFull = new List<PaymentCondition>();
             // Strictly later: a row changed at exactly dataUltimaSincronizacao is not sent again.
             // With no changed rows the reply is an empty list, not an error.

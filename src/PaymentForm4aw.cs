@@ -29,6 +29,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             var dbCF = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(dbCF);
             var listFull = new List<PaymentForm>();
             // Loads every row; only id and descricao are copied to the reply.
             var list = dbCF.FormaPagamento.ToList();
@@ -58,6 +59,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             var dbCF = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(dbCF);
             var listFull = new List<PaymentForm>();
             // Rows whose dataUltimaAlteracao equals the last sync time are left out because the
             // comparison is strict. If nothing changed, an empty list comes back.

@@ -29,6 +29,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             var dbCF = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(dbCF);
             var listFull = new List<ProductComplement>();
             var list = dbCF.ProdutoComplemento.ToList();
 
@@ -71,6 +72,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             var dbCF = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(dbCF);
             var listFull = new List<ProductComplement>();
             // Only the add-on's own dataUltimaAlteracao is compared, so changing its group links
             // alone does not put it in this reply.

@@ -172,6 +172,7 @@ namespace RalvaRa.Controllers
             {
                 //Inicio da rotina
                 TryNFeOnlineEntities banco = new TryNFeOnlineEntities();
+                Request.RegisterForDispose(banco);
                 configuracoes confs = System.Linq.Queryable.FirstOrDefault<configuracoes>(banco.configuracoes);
                 int idfilial = confs.idEmitentePadraoApp.GetValueOrDefault(0);
 
@@ -234,9 +235,8 @@ namespace RalvaRa.Controllers
                                 product.precoVendaPizzaF = produt.vuncomPizzaF.GetValueOrDefault(0);
                                 product.precoVendaPizzaT = produt.vuncomPizzaT.GetValueOrDefault(0);
 
-                                // Product-level stock is taken only from a row with no variant id.
-                                // If the first row seen for a product is a variant row, the
-                                // product goes out without a stock quantity.
+                                // Product-level stock is taken only from a row with no variant id;
+                                // when a variant row came first, the product row sets it below.
                                 if (prod.idProdutoClassificacao.GetValueOrDefault(0) == 0)
                                     product.qtdEstoque = prod.qtd.GetValueOrDefault(0);
 
@@ -248,6 +248,8 @@ namespace RalvaRa.Controllers
                                     produt.idnSincronizadoApp = true;
                             }
                         }
+                        else if (prod.idProdutoClassificacao.GetValueOrDefault(0) == 0)
+                            retorno.products.First(c => c.id == prod.idProduto.GetValueOrDefault(0)).qtdEstoque = prod.qtd.GetValueOrDefault(0);
 
                         // A row with a variant id above zero also sends that variant. Its stock
                         // comes from this row, while the parent product's stock is set only from a
@@ -419,8 +421,8 @@ namespace RalvaRa.Controllers
         }
 
         /// <summary>
-        /// Partner feed protected by a fixed key instead of a user login. It returns only ids,
-        /// price and stock for the requested branch.
+        /// Partner feed protected by an access key (setting palavraChaveProdutos) instead of a user
+        /// login. It returns only ids, price and stock for the requested branch.
         /// </summary>
         [CompressFilter]
         [Route("GetAllProductsInfo")]
@@ -428,7 +430,7 @@ namespace RalvaRa.Controllers
         {
             IHttpActionResult rOper;
             //Validação da chave de acesso.
-            if (classe.palavraChave != "YOUR_ACCESS_KEY")
+            if (classe.palavraChave != System.Configuration.ConfigurationManager.AppSettings["palavraChaveProdutos"])
             {
                 rOper = NotFound();
             }
@@ -436,6 +438,7 @@ namespace RalvaRa.Controllers
             {
                 //Inicio da rotina
                 TryNFeOnlineEntities banco = new TryNFeOnlineEntities();
+                Request.RegisterForDispose(banco);
                 // Stock account 1 is used unless the caller sends a positive account id.
                 int idContaEstoque = 1;
                 if (classe.idContaEstoque > 0)
@@ -490,7 +493,7 @@ namespace RalvaRa.Controllers
         public IHttpActionResult Modify4aw(Products4aw classe)
         {
             //Validação da chave de acesso.
-            if (classe.palavraChave != "YOUR_ACCESS_KEY")
+            if (classe.palavraChave != System.Configuration.ConfigurationManager.AppSettings["palavraChaveProdutos"])
             {
                 return NotFound();
             }
@@ -503,6 +506,7 @@ namespace RalvaRa.Controllers
 
             //Inicio da rotina
             TryNFeOnlineEntities banco = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(banco);
             List<Product4aw> retorno = new List<Product4aw>();
 
             int idContaEstoque = 1;

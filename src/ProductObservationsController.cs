@@ -17,6 +17,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<ProductObservation> productObservations = new List<ProductObservation>();
 
             // Each observation's ProdutoObservacaoGrupo is read inside the loop, which may cost
@@ -57,6 +58,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<ProductObservation> productObservations = new List<ProductObservation>();
 
             // Only the observation's own change time is compared; a change to just its group links

@@ -16,6 +16,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<ProductUnit> productUnits = new List<ProductUnit>();
 
             // Every unit-of-measure row, for a first full sync.
@@ -46,6 +47,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
             
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<ProductUnit> productUnits = new List<ProductUnit>();
             
             // Changed units only; deletions are not reported here and come from the

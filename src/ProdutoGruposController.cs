@@ -19,6 +19,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<ProductGroup> productGroups = new List<ProductGroup>();
 
             // Loads the whole table into memory before mapping; response size grows with the
@@ -58,6 +59,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<ProductGroup> productGroups = new List<ProductGroup>();
 
             // Strictly greater than the last sync time, so a row changed at exactly that instant

@@ -16,6 +16,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
         
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<RemovedRegister> removedRegisters = new List<RemovedRegister>();
             // Despite the GetAll route this filters by the last sync time, and uses >= so a
             // deletion at exactly that instant is sent again; only ProdutoUnidade deletions are

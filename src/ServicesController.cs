@@ -17,6 +17,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<Service> services = new List<Service>();
 
             // Full list of services for an initial sync.
@@ -43,6 +44,7 @@ namespace RalvaRa.Controllers
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
             TryNFeOnlineEntities context = new TryNFeOnlineEntities();
+            Request.RegisterForDispose(context);
             List<Service> services = new List<Service>();
 
             // Same strict greater-than window as the other change endpoints; deleted services are

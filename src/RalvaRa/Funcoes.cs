@@ -96,6 +96,7 @@ namespace RalvaRa
             else
                 valor = produto.vuncom.GetValueOrDefault(0);
 
+            db.Dispose();
             return decimal.Round(valor, configuracoes.qtdCasasDecimaisPrecoProduto ?? 10);
         }
 
@@ -112,6 +113,7 @@ namespace RalvaRa
                                                         && (pa.idnBaixado == false || pa.idnBaixado == null)
                                                   )
                                            .FirstOrDefault();
+            db.Dispose();
 
             return parceiro != null;
         }
@@ -122,7 +124,7 @@ namespace RalvaRa
             using (MemoryStream stream = new MemoryStream())
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
-                settings.Encoding = Encoding.UTF8;
+                settings.Encoding = new UTF8Encoding(false);
                 settings.OmitXmlDeclaration = true;
                 settings.Indent = false;
                 settings.NewLineHandling = NewLineHandling.None;
@@ -192,12 +194,14 @@ namespace RalvaRa
 
                 System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient();
 
-                smtp.Credentials = new System.Net.NetworkCredential("desenvolvimento@empresa.example", "SMTP_PASSWORD");
+                smtp.Credentials = new System.Net.NetworkCredential("desenvolvimento@empresa.example", System.Configuration.ConfigurationManager.AppSettings["senhaEmail"]);
                 smtp.Port = 587;
                 smtp.Host = "smtp.gmail.com";
                 smtp.EnableSsl = true;
 
                 smtp.Send(mail);
+                smtp.Dispose();
+                mail.Dispose();
             }
             catch (Exception)
             {
@@ -213,11 +217,8 @@ namespace RalvaRa
             {
                 System.Drawing.Image image = null;
 
-                using (MemoryStream memoryStream = new MemoryStream(imagemArray))
-                {
-                    image = System.Drawing.Image.FromStream(memoryStream);
-                    
-                }
+                // GDI+ reads the image from its stream while it is drawn, so the stream stays open.
+                image = System.Drawing.Image.FromStream(new MemoryStream(imagemArray));
 
                 int larguraMaxima = 250;
                 int alturaMaxima = 250;
@@ -257,7 +258,7 @@ namespace RalvaRa
                                 image.Width,
                                 image.Height,
                                 GraphicsUnit.Pixel);
-
+                    g.Dispose();
 
                     using (Bitmap b3 = new Bitmap(largura, altura, PixelFormat.Format24bppRgb))
                     {
@@ -294,6 +295,7 @@ namespace RalvaRa
                             ColorMatrix colorMatrix = new ColorMatrix(matrixItems);
                             att.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
+                            image.Dispose();
                             image = fimg;
                             g3.Dispose();
                             g4.Dispose();

@@ -102,6 +102,9 @@ namespace RalvaRa.Tests
                 api.Sql("UPDATE configuracoes SET ultimoCodigoParceiro = 100");
                 Assert.Equal(new[] { 101, 102 }, api.Call("api/Customers/Add", body).Take(2).Select(c => (int)c["idBD"]));
                 Assert.Equal(102L, api.Count("SELECT ultimoCodigoParceiro FROM configuracoes"));
+
+                // With no previous sync date every changed partner is sent.
+                Assert.Equal(new[] { 30, 31 }, api.Call("api/Customers/Add", new { usuario = "7", senha = "s3nha", customers = new object[0] }).Select(c => (int)c["idBD"]));
             }
         }
     }

@@ -107,10 +107,10 @@ namespace RalvaRa.Tests
             Assert.Equal(11, (int)made["numeroPedido"]);
             Assert.Equal("11|B|1|3|9", Get("numeroOS serieOS idEmitente idOperacao idOperador", "OrdemServico WHERE id = " + made["idBD"]));
 
-            // An operation that does not exist: the error is swallowed, nothing is stored and the reply omits the order.
+            // An operation that does not exist numbers in series 1.
             api.Sql("UPDATE configuracoes SET idOperacaoPadraoApp = 99");
-            Assert.Empty(GetModify(DateTime.Now, NewOs(Screws)));
-            Assert.Equal(5L, api.Count("SELECT COUNT(*) FROM OrdemServico"));
+            made = GetModify(DateTime.Now, NewOs(Screws))[0];
+            Assert.Equal("1|1", Get("numeroOS serieOS", "OrdemServico WHERE id = " + made["idBD"]));
         }
 
         [Fact]
@@ -119,7 +119,7 @@ namespace RalvaRa.Tests
             Seed("idnAppSincronizaOS = 1");
             object unknown = new { idProduto = 99, descricao = "SUMIU", qtd = 1, vlrUnitario = 100, vlrTotal = 100, vlrDesconto = 0 };
             JToken made = GetModify(DateTime.Now, NewOs(Screws, unknown))[0];
-            Assert.Equal(0, (int)made["orderProducts"][1]["idBD"]);
+            Assert.Equal(new[] { 1 }, made["orderProducts"].Select(p => (int)p["idProduto"]));
             Assert.Equal("1", Get("idProduto", "OrdemServicoProduto"));
         }
 
@@ -145,6 +145,11 @@ namespace RalvaRa.Tests
             Assert.Equal("42|1|20|7|2|3|4|2025-03-11 10:00:00|1", Get("numeroPedido idEmitente idParceiro idParceiroVendedor idOperacao idCondicao idForma dataPedido idnSincronizadoApp", "pedido WHERE id = 5"));
             Assert.Equal("RECEBIDO|2025-03-11 10:00:00", Get("situacao dataHora", "pedidoStatus WHERE idPedido = 5"));
             Assert.Equal("4|2|PC|2|30|1", Get("idProdutoClassificacao sequenciaClassificacao ucom qcom vprod vDesc", "pedidoProduto WHERE idPedido = 5"));
+
+            // The database fails on the item: the call answers an error and the order is not left without its items.
+            api.Sql("CREATE TRIGGER falha BEFORE INSERT ON pedidoProduto BEGIN SELECT RAISE(FAIL, 'disco cheio'); END");
+            Assert.Equal(HttpStatusCode.InternalServerError, api.Send("api/Orders/GetModify", new { usuario = "7", senha = "s3nha", Pedidos = new[] { order } }).StatusCode);
+            Assert.Equal(5L, api.Count("SELECT MAX(id) FROM pedido"));
         }
 
         [Fact]
@@ -207,6 +212,20 @@ namespace RalvaRa.Tests
             JToken updated = GetModify(DateTime.Now, update).Last;
             Assert.Equal("1|12|1", Get("id numeroMesa comandaEmFechamento", "pedido WHERE id = 1"));
             Assert.Equal("1|1|0||40;" + updated["orderProducts"][1]["idBD"] + "|0|0|CX|12", Get("id idnCancelado idnImpresso ucom vprod", "pedidoProduto WHERE idPedido = 1"));
+
+            // A tab the server no longer has is passed over, and the rest of the call goes on.
+            Assert.Equal("16", (string)GetModify(DateTime.Now, new { idBD = 99, numeroMesa = "3" }, NewTab("16")).Last["numeroMesa"]);
+            Assert.Equal("12;15;16", Get("numeroMesa", "pedido"));
+        }
+
+        [Fact]
+        public void TabSyncWithNoDefaultCustomerListsTabsWithoutCustomer()
+        {
+            Seed(TabMode);
+            GetModify(DateTime.MinValue, NewTab("15"));
+            JToken tab = GetModify(DateTime.MinValue, NewTab("16")).First;
+            Assert.Equal("15|", J(tab, "numeroMesa descricaoParceiro"));
+            Assert.Equal(new[] { "15", "16" }, GetAll().Select(t => (string)t["numeroMesa"]));
         }
 
         [Fact]
