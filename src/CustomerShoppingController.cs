@@ -156,7 +156,7 @@ namespace RalvaRa.Controllers
                     classe.valor = item.NFTotal.icmstotalnota.GetValueOrDefault(0);
                     classe.idParceiro = item.nfDestinatario.idParceiro;
                     // Statuses 101 and 151 are the ones reported as cancelled.
-                    classe.idnCancelada = (item.nfeCstat == 101 || item.nfeCstat == 151) ? true : false;
+                    classe.idnCancelada = item.nfeCstat == 101 || item.nfeCstat == 151;
 
                     // Instanciar a lista de produtos
                     classe.shoppingProducts = new List<ShoppingProducts>();

@@ -323,7 +323,7 @@ namespace RalvaRa.Controllers
             if (configuracoes.ultimoCodigoParceiro.GetValueOrDefault(0) > 0)
                 return (++configuracoes.ultimoCodigoParceiro).Value;
             else
-                return modelo.parceiro.Select(c => (int)c.id).Max() + 1;
+                return modelo.parceiro.Select(c => c.id).Max() + 1;
         }
     }
 }

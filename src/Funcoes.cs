@@ -227,17 +227,17 @@ namespace RalvaRa
                 if (image.Width > image.Height)
                 {
                     decimal percentual = (decimal)larguraMaxima / (decimal)image.Width;
-                    largura = (int)larguraMaxima;
-                    decimal alturaD = (decimal)image.Height * percentual;
-                    altura = (int)(alturaD);
+                    largura = larguraMaxima;
+                    decimal alturaD = image.Height * percentual;
+                    altura = (int)alturaD;
 
                 }
                 else
                 {
                     decimal percentual = (decimal)alturaMaxima / (decimal)image.Height;
-                    altura = (int)alturaMaxima;
-                    decimal larguraD = (decimal)image.Width * percentual;
-                    largura = (int)(larguraD);
+                    altura = alturaMaxima;
+                    decimal larguraD = image.Width * percentual;
+                    largura = (int)larguraD;
 
                 }
 

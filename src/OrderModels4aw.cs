@@ -189,8 +189,8 @@ namespace RalvaRa.Controllers
         public string observacao { get; set; }
 
         /// <summary>
-        /// Per the existing comment, this is the sender's own order number, used to match
-        /// confirmations and cancellations to an order.
+        /// The sender's own order number, used to match confirmations and cancellations to an
+        /// order.
         /// </summary>
         public string codeOrder { get; set; }        // Numero do Pedido controlado pelo SA-veldelio, que é enviado para confirmação e comparação.
         public decimal frete { get; set; }

@@ -28,8 +28,6 @@ namespace RalvaRa.Controllers
             // A failed login answers 404 rather than 401.
             if (!Funcoes.UsuarioValido(configuracoes.usuario, configuracoes.password)) return NotFound();
 
-            // The context is never disposed here, so its connection is left for the collector to
-            // release.
             var dbCF = new TryNFeOnlineEntities();
             Request.RegisterForDispose(dbCF);
             var listFull = new List<PaymentCondition>();

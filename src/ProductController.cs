@@ -35,7 +35,7 @@ namespace RalvaRa.Controllers
                 {
                     // This assumes the configuration table has a row. The first row holds the
                     // app's settings for branch and images.
-                    configuracoes confs = System.Linq.Queryable.FirstOrDefault<configuracoes>(banco.configuracoes);
+                    configuracoes confs = banco.configuracoes.FirstOrDefault();
 
                     // Branch 1 is used when no default app branch is configured. Modify and Images
                     // use 0 in the same case.
@@ -173,7 +173,7 @@ namespace RalvaRa.Controllers
                 //Inicio da rotina
                 TryNFeOnlineEntities banco = new TryNFeOnlineEntities();
                 Request.RegisterForDispose(banco);
-                configuracoes confs = System.Linq.Queryable.FirstOrDefault<configuracoes>(banco.configuracoes);
+                configuracoes confs = banco.configuracoes.FirstOrDefault();
                 int idfilial = confs.idEmitentePadraoApp.GetValueOrDefault(0);
 
                 ProductSyncClass retorno = new ProductSyncClass();
@@ -204,7 +204,7 @@ namespace RalvaRa.Controllers
                         {
                             // The changed row's product id is assumed to exist, and only resale
                             // products are sent.
-                            produto produt = System.Linq.Queryable.FirstOrDefault<produto>(banco.produto.Where(c => (c.id == prod.idProduto.Value)));
+                            produto produt = banco.produto.Where(c => (c.id == prod.idProduto.Value)).FirstOrDefault();
                             if (produt.idnRevenda == true)
                             {
                                 Product product = new Product();
@@ -256,7 +256,7 @@ namespace RalvaRa.Controllers
                         // row with no variant id.
                         if (prod.idProdutoClassificacao.GetValueOrDefault(0) > 0)
                         {
-                            ProdutoClassificacao clas = System.Linq.Queryable.FirstOrDefault<ProdutoClassificacao>(banco.ProdutoClassificacao.Where(c => (c.id == prod.idProdutoClassificacao.Value)));
+                            ProdutoClassificacao clas = banco.ProdutoClassificacao.Where(c => (c.id == prod.idProdutoClassificacao.Value)).FirstOrDefault();
                             // A variant is sent only when its parent product is for resale. The
                             // variant's own written-off flag is not checked here.
                             if (clas.produto.idnRevenda == true)
@@ -314,7 +314,7 @@ namespace RalvaRa.Controllers
                 //Inicio da rotina
                 using (TryNFeOnlineEntities banco = new TryNFeOnlineEntities())
                 {
-                    configuracoes confs = System.Linq.Queryable.FirstOrDefault<configuracoes>(banco.configuracoes);
+                    configuracoes confs = banco.configuracoes.FirstOrDefault();
                     // Images are returned only when image sync is enabled. Otherwise the response
                     // is two empty lists, not a 404.
                     if (confs.idnAppSincronizarImagemProdutos.GetValueOrDefault(false)) //Só vai sincronizar as imagens se estiver habilitado no banco.
@@ -334,7 +334,7 @@ namespace RalvaRa.Controllers
                             {
                                 if (retorno.products.Where(c => c.id == prod.idProduto).ToList().Count == 0)
                                 {
-                                    produto produt = System.Linq.Queryable.FirstOrDefault<produto>(banco.produto.Where(c => (c.id == prod.idProduto)));
+                                    produto produt = banco.produto.Where(c => (c.id == prod.idProduto)).FirstOrDefault();
                                     if (produt.idnRevenda == true)
                                     {
                                         Product product = new Product();
@@ -379,7 +379,7 @@ namespace RalvaRa.Controllers
 
                                 if (prod.idProdutoClassificacao.GetValueOrDefault(0) > 0)
                                 {
-                                    ProdutoClassificacao clas = System.Linq.Queryable.FirstOrDefault<ProdutoClassificacao>(banco.ProdutoClassificacao.Where(c => (c.id == prod.idProdutoClassificacao.Value)));
+                                    ProdutoClassificacao clas = banco.ProdutoClassificacao.Where(c => (c.id == prod.idProdutoClassificacao.Value)).FirstOrDefault();
                                     if (clas.produto.idnRevenda == true)
                                     {
                                         ProductClassification classification = new ProductClassification();

@@ -20,21 +20,21 @@ namespace RalvaRa.Controllers
             List<ProductUnit> productUnits = new List<ProductUnit>();
 
             // Every unit-of-measure row, for a first full sync.
-            List<Models.produtoUnidade> productsDB = context.produtoUnidade.ToList();
+            List<Models.produtoUnidade> productUnitsDB = context.produtoUnidade.ToList();
 
-            foreach (var productDB in productsDB)
+            foreach (var productUnitDB in productUnitsDB)
             {
-                ProductUnit product = new ProductUnit();
-                product.id = productDB.id;
-                product.idProduto = productDB.idProduto;
+                ProductUnit productUnit = new ProductUnit();
+                productUnit.id = productUnitDB.id;
+                productUnit.idProduto = productUnitDB.idProduto;
                 
-                product.unidadeMedida = productDB.unidademedida;
+                productUnit.unidadeMedida = productUnitDB.unidademedida;
                 // fatorConversao is passed through unchanged as a decimal, so clients get the
                 // factor at full precision.
-                product.fatorConversao = productDB.fatorConversao;
+                productUnit.fatorConversao = productUnitDB.fatorConversao;
 
 
-                productUnits.Add(product);
+                productUnits.Add(productUnit);
             }
 
             return Ok(productUnits);
@@ -52,19 +52,19 @@ namespace RalvaRa.Controllers
             
             // Changed units only; deletions are not reported here and come from the
             // removed-records endpoint.
-            List<Models.produtoUnidade> productsDB = context.produtoUnidade.Where(ser => ser.dataUltimaAlteracao > configuracoes.dataUltimaSincronizacao).ToList();
+            List<Models.produtoUnidade> productUnitsDB = context.produtoUnidade.Where(ser => ser.dataUltimaAlteracao > configuracoes.dataUltimaSincronizacao).ToList();
 
-            foreach (var productDB in productsDB)
+            foreach (var productUnitDB in productUnitsDB)
             {
-                ProductUnit product = new ProductUnit();
-                product.id = productDB.id;
-                product.idProduto = productDB.idProduto;
+                ProductUnit productUnit = new ProductUnit();
+                productUnit.id = productUnitDB.id;
+                productUnit.idProduto = productUnitDB.idProduto;
 
-                product.unidadeMedida = productDB.unidademedida;
-                product.fatorConversao = productDB.fatorConversao;
+                productUnit.unidadeMedida = productUnitDB.unidademedida;
+                productUnit.fatorConversao = productUnitDB.fatorConversao;
 
 
-                productUnits.Add(product);
+                productUnits.Add(productUnit);
             }
 
             return Ok(productUnits);
