@@ -215,10 +215,8 @@ namespace RalvaRa
             
             try
             {
-                System.Drawing.Image image = null;
-
                 // GDI+ reads the image from its stream while it is drawn, so the stream stays open.
-                image = System.Drawing.Image.FromStream(new MemoryStream(imagemArray));
+                System.Drawing.Image image = System.Drawing.Image.FromStream(new MemoryStream(imagemArray));
 
                 int larguraMaxima = 250;
                 int alturaMaxima = 250;
@@ -323,9 +321,7 @@ namespace RalvaRa
         {
             if (texto == null) return null;
 
-            string textoTmp = "";
-
-            textoTmp = texto.Replace(".", "");
+            string textoTmp = texto.Replace(".", "");
             textoTmp = textoTmp.Replace("-", "");
             textoTmp = textoTmp.Replace("/", "");
             textoTmp = textoTmp.Replace("(", "");
